@@ -1,4 +1,3 @@
-using System;
 using CommonLib.Control;
 
 namespace CommonLib
