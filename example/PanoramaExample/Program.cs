@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using CommonLib;
 using CommonLib.Channels;
@@ -21,22 +22,11 @@ namespace PanoramaExample
                 return 2;
             }
 
-            CommUtil.SetDBPath(Path.Combine(Directory.GetCurrentDirectory(), "PanoramaDB"));
-            CommUtil.SetModelType(MODEL_TYPE.Console);
             Camera PanoramaCam = new Camera { Uuid = Guid.NewGuid(), ChannelSubType = CHANNEL_SUB_TYPE.MEGA_PTZ_CAM, m_nInstType = PTZ_INSTALL_TYPE.DESK };
-            DataCenter.GetInstance().AddChannel(PanoramaCam);
-            PtzCamera Device = new PtzCamera(new Bitmap(args[0]), PanoramaCam.m_nInstType);
-
-            bool bUseAutoCreateMode = args.Length > 7 && args[7] == "auto";
-            Layout PanoramaLayout = new Layout { Uuid = Guid.NewGuid() };
+            Layout PanoramaLayout = Start(Path.Combine(Directory.GetCurrentDirectory(), "PanoramaDB"), PanoramaCam, args.Skip(1).Take(6).Select(int.Parse).ToArray());
             Layout.Panorama Info = PanoramaLayout.m_PanoramaInfo;
-            Info.m_nPanoramaCamGUID = PanoramaCam.Uuid;
-            Info.m_nStartPanAngle = int.Parse(args[1]);
-            Info.m_nEndPanAngle = int.Parse(args[2]);
-            Info.m_nStartTiltAngle = int.Parse(args[3]);
-            Info.m_nEndTiltAngle = int.Parse(args[4]);
-            Info.m_nPanMoveValue = int.Parse(args[5]);
-            Info.m_nTiltMoveValue = int.Parse(args[6]);
+            PtzCamera Device = new PtzCamera(new Bitmap(args[0]), PanoramaCam.m_nInstType);
+            bool bUseAutoCreateMode = args.Length > 7 && args[7] == "auto";
             if (bUseAutoCreateMode)
             {
                 Info.m_fHorFov = Device.HOR_FOV;
@@ -83,6 +73,26 @@ namespace PanoramaExample
             PTZInfo Center = Mediator.GetCorrectedAngle(PanoImg, Size.nWidth / 2, Size.nHeight / 2, Size.nWidth);
             Console.WriteLine("centre: pan {0} tilt {1}", Center.horAngle, Center.verAngle);
             return 0;
+        }
+
+        //Sets the database folder and model type, registers the camera in DataCenter and lays out a panorama for it
+        //from its start pan, end pan, start tilt, end tilt, pan step and tilt step
+        public static Layout Start(string strDBPath, Camera PanoramaCam, int[] Angles)
+        {
+            CommUtil.SetDBPath(strDBPath);
+            CommUtil.SetModelType(MODEL_TYPE.Console);
+            DataCenter.GetInstance().AddChannel(PanoramaCam);
+
+            Layout PanoramaLayout = new Layout { Uuid = Guid.NewGuid() };
+            Layout.Panorama Info = PanoramaLayout.m_PanoramaInfo;
+            Info.m_nPanoramaCamGUID = PanoramaCam.Uuid;
+            Info.m_nStartPanAngle = Angles[0];
+            Info.m_nEndPanAngle = Angles[1];
+            Info.m_nStartTiltAngle = Angles[2];
+            Info.m_nEndTiltAngle = Angles[3];
+            Info.m_nPanMoveValue = Angles[4];
+            Info.m_nTiltMoveValue = Angles[5];
+            return PanoramaLayout;
         }
 
         //Passes the mediator's requests to the camera, the camera's answers back to OnResponse, and its picture to del_ImageCapture

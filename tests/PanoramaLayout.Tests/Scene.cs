@@ -4,9 +4,9 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using CommonLib;
-using CommonLib.Channels;
 using CommonLib.Channels.Entities;
 using CommonLib.Control;
+using PanoramaExample;
 using PtzDevice;
 using Xunit;
 
@@ -51,24 +51,11 @@ namespace PanoramaLayout.Tests
             return Picture;
         }
 
-        //Sets the database folder and model type, registers the camera in DataCenter and lays out a panorama for it
+        //The program's start, for a camera of that type and install
         public static Layout Start(CHANNEL_SUB_TYPE nSubType, PTZ_INSTALL_TYPE nInstType, int nStartPan, int nEndPan, int nStartTilt, int nEndTilt, int nPanMove, int nTiltMove)
         {
-            CommUtil.SetDBPath(Path.Combine(Path.GetTempPath(), "PanoramaLayoutTests"));
-            CommUtil.SetModelType(MODEL_TYPE.Console);
             Camera PanoramaCam = new Camera { Uuid = Guid.NewGuid(), ChannelSubType = nSubType, m_nInstType = nInstType };
-            DataCenter.GetInstance().AddChannel(PanoramaCam);
-
-            Layout PanoramaLayout = new Layout { Uuid = Guid.NewGuid() };
-            Layout.Panorama Info = PanoramaLayout.m_PanoramaInfo;
-            Info.m_nPanoramaCamGUID = PanoramaCam.Uuid;
-            Info.m_nStartPanAngle = nStartPan;
-            Info.m_nEndPanAngle = nEndPan;
-            Info.m_nStartTiltAngle = nStartTilt;
-            Info.m_nEndTiltAngle = nEndTilt;
-            Info.m_nPanMoveValue = nPanMove;
-            Info.m_nTiltMoveValue = nTiltMove;
-            return PanoramaLayout;
+            return Program.Start(Path.Combine(Path.GetTempPath(), "PanoramaLayoutTests"), PanoramaCam, new[] { nStartPan, nEndPan, nStartTilt, nEndTilt, nPanMove, nTiltMove });
         }
 
         //the desk camera's picture at pan, tilt
