@@ -36,12 +36,14 @@ namespace PanoramaLayout.Tests
             };
         }
 
+        //a path of two positions ends where the focal length is found
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void CreatesPanoramaLayout(bool bUseAutoCreateMode)
+        [InlineData(false, 140, 410)]
+        [InlineData(true, 140, 410)]
+        [InlineData(false, 90, 285)]
+        public void CreatesPanoramaLayout(bool bUseAutoCreateMode, int nEndPan, int nWidth)
         {
-            Layout PanoramaLayout = Scene.Start(CHANNEL_SUB_TYPE.MEGA_PTZ_CAM, PTZ_INSTALL_TYPE.DESK, 40, 140, 0, 0, 50, 0);
+            Layout PanoramaLayout = Scene.Start(CHANNEL_SUB_TYPE.MEGA_PTZ_CAM, PTZ_INSTALL_TYPE.DESK, 40, nEndPan, 0, 0, 50, 0);
             PanoramaLayout.m_PanoramaInfo.m_fHorFov = m_Device.HOR_FOV;
             PanoramaLayout.m_PanoramaInfo.m_fVerFov = m_Device.VER_FOV;
             PanoramaLayoutMediator Mediator = Program.Join(m_Device);
@@ -54,7 +56,7 @@ namespace PanoramaLayout.Tests
 
             Bitmap PanoramaMap = new Bitmap(Mediator.GetFilePath() + @"\PanoramaMap.jpg");
             PanoImage PanoImg = new PanoImage { m_nWidth = PanoramaMap.Width, m_nHeight = PanoramaMap.Height, m_btFrame = Mediator.ConvertBGRAImage(PanoramaMap) };
-            Assert.Equal(new[] { 410, 120 }, new[] { PanoImg.m_nWidth, PanoImg.m_nHeight });
+            Assert.Equal(new[] { nWidth, 120 }, new[] { PanoImg.m_nWidth, PanoImg.m_nHeight });
             Assert.InRange(Scene.MeanDifference(PanoImg, 8, 24, 2.5), 0, 6);
         }
 
@@ -80,12 +82,14 @@ namespace PanoramaLayout.Tests
             Assert.Equal(2, m_nCapture);
         }
 
-        [Fact]
-        public void MovesAgainWhenAnsweredOffPosition()
+        //the camera stops off the first position asked for: 5 degrees in pan is moved again, 1 in tilt is taken
+        [Theory]
+        [InlineData(5, 0, new float[] { 40, 40, 90, 140 })]
+        [InlineData(0, 1, new float[] { 40, 90, 140 })]
+        public void MovesAgainWhenAnsweredOffPosition(float fPanOff, float fTiltOff, float[] Pans)
         {
             Layout PanoramaLayout = Scene.Start(CHANNEL_SUB_TYPE.MEGA_PTZ_CAM, PTZ_INSTALL_TYPE.DESK, 40, 140, 0, 0, 50, 0);
             List<float> lstPan = new List<float>();
-            //the camera stops 5 degrees off the first position asked for
             PanoramaLayoutMediator Mediator = new PanoramaLayoutMediator((ref RequestObj ReqObj) =>
             {
                 PtzCtrl Ptz = (PtzCtrl)ReqObj.m_lstData[0];
@@ -94,7 +98,10 @@ namespace PanoramaLayout.Tests
                     if (Ptz.m_nAction == PTZ_ACTION.APPLY_PARAM)
                         lstPan.Add(Ptz.m_fPan);
                     if (lstPan.Count == 1 && Ptz.m_nAction == PTZ_ACTION.APPLY_PARAM)
-                        Ptz.m_fPan += 5;
+                    {
+                        Ptz.m_fPan += fPanOff;
+                        Ptz.m_fTilt += fTiltOff;
+                    }
                 }
                 m_Device.Request(ref ReqObj);
             });
@@ -106,7 +113,7 @@ namespace PanoramaLayout.Tests
             Mediator.StartCreatePanoramaLayout(PanoramaLayout, m_Device.FRAME_WIDTH, m_Device.FRAME_HEIGHT);
             Assert.True(SpinWait.SpinUntil(() => m_queEnd.Count >= 1, 60000));
             lock (lstPan)
-                Assert.Equal(new float[] { 40, 40, 90, 140 }, lstPan.Take(4));
+                Assert.Equal(Pans, lstPan.Take(Pans.Length));
             Assert.True(m_queEnd.First());
         }
     }

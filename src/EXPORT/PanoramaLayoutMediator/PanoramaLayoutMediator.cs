@@ -234,8 +234,8 @@ namespace PanoramaLayout
             }
             else
             {
-                bool bCorrectPan = false;
-                bool bCorrectTilt = false;
+                bool bCorrectPan = (Math.Round(Ptz.m_fPan) == RequiredPTZInfo.horAngle);
+                bool bCorrectTilt = (Math.Round(Ptz.m_fTilt) == RequiredPTZInfo.verAngle);
 
                 if (((Math.Round(Ptz.m_fPan) + 1) == RequiredPTZInfo.horAngle)
                     || ((Math.Round(Ptz.m_fPan) - 1) == RequiredPTZInfo.horAngle))
@@ -363,6 +363,50 @@ namespace PanoramaLayout
             if (IsEndOfPanoramaCreatePath() == false)
             {
                 ReqMoveAbsPTZ(NextPTZ.horAngle, NextPTZ.verAngle);
+            }
+            else
+            {
+                if (del_EndCreatePanoLayout != null)
+                {
+                    PanoImage panoImg = new PanoImage();
+                    panoImg.m_nWidth = imgSize.nWidth;
+                    panoImg.m_nHeight = imgSize.nHeight;
+                    panoImg.m_nBufferSize = (imgSize.nWidth * imgSize.nHeight) * 4;
+                    panoImg.m_btFrame = new byte[panoImg.m_nBufferSize];
+
+                    string strPath = GetFilePath();
+                    if (del_SendProgressInfo != null)
+                    {
+                        ProgressInfo.progressStat = PanoProgressInfo.ProgressStatus.POSTPOCESSING;
+                        ProgressInfo.ErrorCode = PanoProgressInfo.ERROR_CODE.ERROR_NONE;
+                        ProgressInfo.nPerProgress = GET_PANORAMA_NUM;
+                        del_SendProgressInfo(ProgressInfo);
+                    }
+                    if (GetPanoImage(panoImg, string.Format("{0}\\panoramalayout.txt", strPath)) == true)
+                    {
+                        SavePanoramaImage(panoImg);
+                        del_EndCreatePanoLayout(true);
+                        if (del_SendProgressInfo != null)
+                        {
+                            ProgressInfo.progressStat = PanoProgressInfo.ProgressStatus.END_JOB;
+                            ProgressInfo.ErrorCode = PanoProgressInfo.ERROR_CODE.ERROR_NONE;
+                            ProgressInfo.nPerProgress = 100;
+                            del_SendProgressInfo(ProgressInfo);
+                        }
+                    }
+                    else
+                    {
+                        if (del_SendProgressInfo != null)
+                        {
+                            ProgressInfo.progressStat = PanoProgressInfo.ProgressStatus.POSTPOCESSING;
+                            ProgressInfo.ErrorCode = PanoProgressInfo.ERROR_CODE.GET_PANO_FAILURE;
+                            del_SendProgressInfo(ProgressInfo);
+                        }
+                    }
+                }
+
+                bRunningCreatePanoramLayout = false;
+                MoveHomePanoramaCreatePath();
             }
         }
 
@@ -888,6 +932,7 @@ namespace PanoramaLayout
                 TempPanoImg.m_nBufferSize = (img.Width * img.Height) * 4;
 
                 byte[] midBufferValue = ConvertBGRAImage(img);
+                img.Dispose();
                 TempPanoImg.m_btFrame = midBufferValue;
 
                 returnValue = m_PanoramaLayout.SetPanoramaInfo(TempPanoImg, string.Format(@"{0}\panoramalayout.txt", panoramLayoutPath));
