@@ -69,7 +69,7 @@ namespace PanoramaLayout
             m_nHeight = nHeight;
 
             bRunningCreatePanoramLayout = true;
-            ReqMoveAbsPTZ((float)PanoramaLayout.m_PanoramaInfo.m_nStartPanAngle, (float)PanoramaLayout.m_PanoramaInfo.m_nStartTiltAngle);
+            ReqMoveAbsPTZ(PanoramaLayout.m_PanoramaInfo.m_nStartPanAngle, PanoramaLayout.m_PanoramaInfo.m_nStartTiltAngle);
         }
 
         private void StopCalcFocalLengthThread()
@@ -614,7 +614,7 @@ namespace PanoramaLayout
 
             if ((m_nPanoramaPathIndex > 0) && (ProgressInfo.nTotalImageCount>0))
             {
-                per =  (int)((double)nCurrentIndex / (double)ProgressInfo.nTotalImageCount * ADD_IMAGE_NUM);
+                per =  (int)((double)nCurrentIndex / ProgressInfo.nTotalImageCount * ADD_IMAGE_NUM);
             }
 
             return per;
@@ -788,16 +788,16 @@ namespace PanoramaLayout
         
         public Boolean InitPanorama(Layout.Panorama panoramaInfo, int nSourceImgWidth, int nSourceImgHeight)
         {
-            return m_PanoramaLayout.InitPanorama((float)panoramaInfo.m_nStartPanAngle, (float)panoramaInfo.m_nEndPanAngle,
-                (float)panoramaInfo.m_nStartTiltAngle, (float)panoramaInfo.m_nEndTiltAngle,
+            return m_PanoramaLayout.InitPanorama(panoramaInfo.m_nStartPanAngle, panoramaInfo.m_nEndPanAngle,
+                panoramaInfo.m_nStartTiltAngle, panoramaInfo.m_nEndTiltAngle,
                 nSourceImgWidth, nSourceImgHeight,
                 0.5f, (int)m_CamLoc);
         }
 
         public Boolean InitPanorama(Layout.Panorama panoramaInfo, int nSourceImgWidth, int nSourceImgHeight, float HorFov, float VerFov)
         {
-            return m_PanoramaLayout.InitPanorama((float)panoramaInfo.m_nStartPanAngle, (float)panoramaInfo.m_nEndPanAngle,
-                (float)panoramaInfo.m_nStartTiltAngle, (float)panoramaInfo.m_nEndTiltAngle,
+            return m_PanoramaLayout.InitPanorama(panoramaInfo.m_nStartPanAngle, panoramaInfo.m_nEndPanAngle,
+                panoramaInfo.m_nStartTiltAngle, panoramaInfo.m_nEndTiltAngle,
                 nSourceImgWidth, nSourceImgHeight,
                 0.5f, (int)m_CamLoc, HorFov, VerFov);
         }
