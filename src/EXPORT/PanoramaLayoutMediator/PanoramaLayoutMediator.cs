@@ -515,9 +515,7 @@ namespace PanoramaLayout
 
             if (ResObj.m_lstData.Count > 0)
             {
-                PtzCtrl CurrentPos =null;
-
-                CurrentPos = ResObj.m_lstData[0] as PtzCtrl;
+                PtzCtrl CurrentPos = ResObj.m_lstData[0] as PtzCtrl;
 
                 if (CurrentPos != null)
                 {
@@ -845,14 +843,9 @@ namespace PanoramaLayout
         //Calculate CameraAnlge and Zoom Ratio by PTZ Pos on Panorama Image    
         public PTZInfo GetPTZInfoByRect(System.Drawing.Rectangle rect)
         {
-            int viewWidth = rect.Width;
-            int viewHight = rect.Height;
-            int viewX = rect.X;
-            int viewY = rect.Y;
-
             PTZInfo ptzValue = new PTZInfo();
 
-            m_PanoramaLayout.GetCameraAngleAndZoomRatio(viewWidth, viewHight, viewX, viewY, ptzValue);
+            m_PanoramaLayout.GetCameraAngleAndZoomRatio(rect.Width, rect.Height, rect.X, rect.Y, ptzValue);
 
             return ptzValue;
         }
@@ -896,7 +889,7 @@ namespace PanoramaLayout
                 return;
 
             string strFilePath = GetFilePath();                        
-            string strPath = String.Format(@"{0}\PanoramaMap.jpg", GetFilePath(), strFilePath);
+            string strPath = String.Format(@"{0}\PanoramaMap.jpg", strFilePath);
             System.Drawing.Bitmap Saveimg = new System.Drawing.Bitmap(PanoImg.m_nWidth, PanoImg.m_nHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             System.Drawing.Imaging.BitmapData Bmpdata = Saveimg.LockBits(new System.Drawing.Rectangle(0, 0, Saveimg.Width, Saveimg.Height), ImageLockMode.WriteOnly, Saveimg.PixelFormat);
 
@@ -931,9 +924,8 @@ namespace PanoramaLayout
                 TempPanoImg.m_nHeight = img.Height;
                 TempPanoImg.m_nBufferSize = (img.Width * img.Height) * 4;
 
-                byte[] midBufferValue = ConvertBGRAImage(img);
+                TempPanoImg.m_btFrame = ConvertBGRAImage(img);
                 img.Dispose();
-                TempPanoImg.m_btFrame = midBufferValue;
 
                 returnValue = m_PanoramaLayout.SetPanoramaInfo(TempPanoImg, string.Format(@"{0}\panoramalayout.txt", panoramLayoutPath));
             }
