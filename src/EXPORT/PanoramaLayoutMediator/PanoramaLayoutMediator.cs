@@ -41,7 +41,7 @@ namespace PanoramaLayout
         bool m_bUseAutoCreateMode = false;
 
         PanoImage CreatedPanoImg = null;
-        Thread CalcForcalLengthThread = null;
+        Thread CalcFocalLengthThread = null;
         Thread AddImgThread = null;
         public PTZInfo CurrentPTZInfo { get; set; }
         public PTZInfo RequiredPTZInfo { get; set; }
@@ -74,17 +74,17 @@ namespace PanoramaLayout
 
         private void StopCalcFocalLengthThread()
         {
-            if (CalcForcalLengthThread != null)
+            if (CalcFocalLengthThread != null)
             {
-                if (!CalcForcalLengthThread.Join(5000))
+                if (!CalcFocalLengthThread.Join(5000))
                 {
-                    if (CalcForcalLengthThread.IsAlive)
+                    if (CalcFocalLengthThread.IsAlive)
                     {
-                        CalcForcalLengthThread.Abort();
-                        CalcForcalLengthThread.Join();
+                        CalcFocalLengthThread.Abort();
+                        CalcFocalLengthThread.Join();
                     }
                 }
-                CalcForcalLengthThread = null;
+                CalcFocalLengthThread = null;
             }
         }
         private void StopAddImgThread()
@@ -546,18 +546,18 @@ namespace PanoramaLayout
                                             del_SendProgressInfo(ProgressInfo);
                                         }
 
-                                        if (CalcForcalLengthThread == null)
+                                        if (CalcFocalLengthThread == null)
                                         {
-                                            CalcForcalLengthThread = new Thread(this.CalculateThread);
-                                            CalcForcalLengthThread.Start(CurrentPos);
+                                            CalcFocalLengthThread = new Thread(this.CalculateThread);
+                                            CalcFocalLengthThread.Start(CurrentPos);
                                         }
                                         else
                                         {
-                                            CalcForcalLengthThread.Abort();
-                                            CalcForcalLengthThread.Join();
-                                            CalcForcalLengthThread = null;
-                                            CalcForcalLengthThread = new Thread(this.CalculateThread);
-                                            CalcForcalLengthThread.Start(CurrentPos);
+                                            CalcFocalLengthThread.Abort();
+                                            CalcFocalLengthThread.Join();
+                                            CalcFocalLengthThread = null;
+                                            CalcFocalLengthThread = new Thread(this.CalculateThread);
+                                            CalcFocalLengthThread.Start(CurrentPos);
                                         }                                        
                                     }
                                     else
@@ -818,7 +818,7 @@ namespace PanoramaLayout
 
             byte[] midBuffer = new byte[nBufferSize];
 
-            int nLineSie = btImage.Width * 4;
+            int nLineSize = btImage.Width * 4;
 
             for (int i = 0; i < btImage.Height; i++)
             {
@@ -826,9 +826,9 @@ namespace PanoramaLayout
                 {
                     System.Drawing.Color pixelValue = btImage.GetPixel(j, i);
 
-                    midBuffer[i * nLineSie + j * 4] = pixelValue.B;
-                    midBuffer[i * nLineSie + j * 4 + 1] = pixelValue.G;
-                    midBuffer[i * nLineSie + j * 4 + 2] = pixelValue.R;
+                    midBuffer[i * nLineSize + j * 4] = pixelValue.B;
+                    midBuffer[i * nLineSize + j * 4 + 1] = pixelValue.G;
+                    midBuffer[i * nLineSize + j * 4 + 2] = pixelValue.R;
                 }
             }
 
